@@ -39,7 +39,7 @@ namespace PCFAXRX
     private static Byte[] getBytes(string s)
     {
       if (s != null)
-        return System.Text.Encoding.Unicode.GetBytes(s);
+        return System.Text.Encoding.Unicode.GetBytes(s + "\0");
       else
         return null;
     }
