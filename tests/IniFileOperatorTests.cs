@@ -105,5 +105,12 @@ namespace PCFAXRX.Tests
       ini.DeleteConfigFile(FaxIniPath, new List<string> { config });
       Assert.False(File.Exists(config));
     }
+
+    [Fact]
+    public void GetINISectionKeepsEntriesWholeWhenSectionOutgrowsBuffer()
+    {
+      File.WriteAllText(FaxIniPath, "[Model]\r\n" + string.Concat(Enumerable.Range(0, 2000).Select(i => "MFC-" + i.ToString("D4") + "=Brother\r\n")), Encoding.Unicode);
+      Assert.All(Section("Model"), entry => Assert.EndsWith("=Brother", entry));
+    }
   }
 }

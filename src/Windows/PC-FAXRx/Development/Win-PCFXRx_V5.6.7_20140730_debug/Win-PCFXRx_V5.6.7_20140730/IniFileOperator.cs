@@ -301,7 +301,7 @@ namespace PCFAXRX
       StringCollection iniCollection = new StringCollection();
       byte[] buffer = new byte[32768];
 
-      GetPrivateProfileSection(section, buffer, buffer.GetUpperBound(0), filename);
+      GetPrivateProfileSection(section, buffer, buffer.Length / 2, filename);
       String[] tmp = Encoding.Unicode.GetString(buffer).TrimEnd('\0').Split(new string[] { "\0" }, StringSplitOptions.RemoveEmptyEntries);
       foreach (string strTmp in tmp)
       {
@@ -364,7 +364,7 @@ namespace PCFAXRX
     private bool checkImagePathSectionExist()
     {
       byte[] buffer = new byte[32768];
-      GetPrivateProfileSection(IMAGEPATH, buffer, buffer.GetUpperBound(0), FaxiniPath);
+      GetPrivateProfileSection(IMAGEPATH, buffer, buffer.Length / 2, FaxiniPath);
       if (buffer[0] != 0)
         return true;
       return false;
