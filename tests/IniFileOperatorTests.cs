@@ -102,7 +102,7 @@ namespace PCFAXRX.Tests
       ini.DeleteConfigFile(FaxIniPath, new List<string> { config });
       Assert.True(File.Exists(config));
       ini.Del("MFC-J6910DW");
-      ini.DeleteConfigFile(FaxIniPath, new List<string> { config });
+      ini.DeleteConfigFile(FaxIniPath, new List<string> { "/proc/version", config });
       Assert.False(File.Exists(config));
     }
 

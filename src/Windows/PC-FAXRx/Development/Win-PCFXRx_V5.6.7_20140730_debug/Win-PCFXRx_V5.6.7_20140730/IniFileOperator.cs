@@ -254,10 +254,10 @@ namespace PCFAXRX
       }
       catch (UnauthorizedAccessException)
       {
-        SecurityIdentifier account = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
-        AddFileSecurity(fileName, account, FileSystemRights.Delete, AccessControlType.Allow);
         try
         {
+          SecurityIdentifier account = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+          AddFileSecurity(fileName, account, FileSystemRights.Delete, AccessControlType.Allow);
           File.Delete(fileName);
         }
         catch
