@@ -158,7 +158,7 @@ namespace PCFAXRX
       {
           StringBuilder FinalPath = new StringBuilder(260);
 
-          bool success = SHGetSpecialFolderPath(IntPtr.Zero, FinalPath, (int)0x002e, false);
+          bool success = SHGetSpecialFolderPath(IntPtr.Zero, FinalPath, (int)Environment.SpecialFolder.CommonDocuments, false);
           if (success)
           {
               string path = FinalPath.ToString() + "\\VelneZa\\PC-FAX Rx\\";
