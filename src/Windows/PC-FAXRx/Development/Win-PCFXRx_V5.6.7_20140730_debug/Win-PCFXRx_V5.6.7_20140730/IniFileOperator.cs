@@ -380,10 +380,10 @@ namespace PCFAXRX
         FileSecurity fSecurity = fInfo.GetAccessControl();
         //指定用户对象
         SecurityIdentifier world = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
-        SecurityIdentifier buildUser = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
+        SecurityIdentifier builtinUsers = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
         //添加规则
         fSecurity.AddAccessRule(new FileSystemAccessRule(world, FileSystemRights.FullControl, AccessControlType.Allow));
-        fSecurity.AddAccessRule(new FileSystemAccessRule(buildUser, FileSystemRights.FullControl, AccessControlType.Allow));
+        fSecurity.AddAccessRule(new FileSystemAccessRule(builtinUsers, FileSystemRights.FullControl, AccessControlType.Allow));
 
         //最后添加到FileInfo中去
         fInfo.SetAccessControl(fSecurity);
@@ -404,10 +404,10 @@ namespace PCFAXRX
         DirectorySecurity fSecurity = fInfo.GetAccessControl();
         //指定用户对象
         SecurityIdentifier world = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
-        SecurityIdentifier buildUser = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
+        SecurityIdentifier builtinUsers = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
         //添加规则
         fSecurity.AddAccessRule(new FileSystemAccessRule(world, FileSystemRights.FullControl, AccessControlType.Allow));
-        fSecurity.AddAccessRule(new FileSystemAccessRule(buildUser, FileSystemRights.FullControl, AccessControlType.Allow));
+        fSecurity.AddAccessRule(new FileSystemAccessRule(builtinUsers, FileSystemRights.FullControl, AccessControlType.Allow));
 
         //最后添加到DirectoryInfo中去
         fInfo.SetAccessControl(fSecurity);
