@@ -302,10 +302,10 @@ namespace PCFAXRX
       byte[] buffer = new byte[32768];
 
       GetPrivateProfileSection(section, buffer, buffer.Length / 2, filename);
-      String[] tmp = Encoding.Unicode.GetString(buffer).TrimEnd('\0').Split(new string[] { "\0" }, StringSplitOptions.RemoveEmptyEntries);
-      foreach (string strTmp in tmp)
+      String[] entries = Encoding.Unicode.GetString(buffer).TrimEnd('\0').Split(new string[] { "\0" }, StringSplitOptions.RemoveEmptyEntries);
+      foreach (string entry in entries)
       {
-        iniCollection.Add(strTmp);
+        iniCollection.Add(entry);
       }
       return iniCollection;
     }
